@@ -54,7 +54,7 @@ namespace CefSharp {
  public enum CefReturnValue{Cancel, Continue}
  public enum ResourceType{MainFrame, Image}
  public enum CefState{Default, Enabled}
- public enum WindowOpenDisposition{NewForegroundTab, NewBackgroundTab, NewPopup}
+ public enum WindowOpenDisposition{NewForegroundTab, NewBackgroundTab}
  public enum CefJsDialogType{}
  public enum CefMenuCommand{Copy}
  public enum CefErrorCode{}

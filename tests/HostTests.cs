@@ -37,10 +37,10 @@ public class HostTests {
  }
  [Fact] public void PopupPolicy() {
   var popups=(PopupPolicy)Open().Browser.LifeSpanHandler;var fake=new Fake{Width=100000, Height=100000};bool noJs=false;
-  Func<string, WindowOpenDisposition, bool> popup=(url, disposition)=>popups.OnBeforePopup(null, null, null, url, "", disposition, true, fake, fake, fake, ref noJs, out _);
-  Assert.True(popup("http://other.test/", WindowOpenDisposition.NewPopup));Saw("external", "{'url':'http://other.test/'}");
-  Assert.True(popup("http://game.test/news", WindowOpenDisposition.NewForegroundTab));Saw("open-tab", "{'url':'http://game.test/news'}");
-  Assert.False(popup("http://game.test/fight?id=3", WindowOpenDisposition.NewForegroundTab));
+  Func<string, bool> popup=url=>popups.OnBeforePopup(null, null, null, url, "", WindowOpenDisposition.NewForegroundTab, true, fake, fake, fake, ref noJs, out _);
+  Assert.True(popup("http://other.test/"));Saw("external", "{'url':'http://other.test/'}");
+  Assert.True(popup("http://game.test/news"));Saw("open-tab", "{'url':'http://game.test/news'}");
+  Assert.False(popup("http://game.test/fight?id=3"));
   Assert.True(Screen.FromHandle(Program.PopupOwner).WorkingArea.Contains(new Rectangle(fake.X, fake.Y, fake.Width, fake.Height)));
   Assert.Equal(CefState.Enabled, fake.Plugins);
   popups.OnAfterCreated(null, fake);Saw("native-popup-created", "{'id':7}");
@@ -52,6 +52,7 @@ public class HostTests {
  [Fact] public void KeyboardPolicy() {
   var keys=(KeyboardPolicy)Open().Browser.KeyboardHandler;bool shortcut=false;
   Assert.True(keys.OnPreKeyEvent(null, null, KeyType.RawKeyDown, 82, 0, CefEventFlags.ControlDown, false, ref shortcut));Saw("key", "{'type':'keyDown','code':82,'ctrl':true,'shift':false,'alt':false}");
+  Assert.False(keys.OnPreKeyEvent(null, null, KeyType.RawKeyDown, 116, 0, 0, false, ref shortcut));
   Assert.False(keys.OnPreKeyEvent(null, null, KeyType.RawKeyDown, 67, 0, CefEventFlags.ControlDown, false, ref shortcut));
  }
  [Fact] public void MenuPolicyOffersOnlyCopyForSelection(){var fake=new Fake();((MenuPolicy)Open().Browser.MenuHandler).OnBeforeContextMenu(null, null, null, fake, fake);Assert.Equal(new[]{"Kopyala"}, fake.Items);}
