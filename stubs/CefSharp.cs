@@ -22,8 +22,8 @@ namespace CefSharp {
  public interface IResourceHandler{}
  public class ResourceHandler : IResourceHandler {
   public Stream Stream{get;set;}
-  public static ResourceHandler FromString(string text, Encoding encoding, bool includePreamble, string mimeType){return new ResourceHandler{Stream=new MemoryStream(encoding.GetBytes(text))};}
-  public static ResourceHandler FromFilePath(string fileName, string mimeType, bool autoDisposeStream){return new ResourceHandler{Stream=File.OpenRead(fileName)};}
+  public static ResourceHandler FromString(string text, Encoding encoding, bool includePreamble, string mimeType)=>new ResourceHandler{Stream=new MemoryStream(encoding.GetBytes(text))};
+  public static ResourceHandler FromFilePath(string fileName, string mimeType, bool autoDisposeStream)=>new ResourceHandler{Stream=File.OpenRead(fileName)};
  }
  public interface IRequestContextHandler{void OnRequestContextInitialized(IRequestContext context);}
  public interface IRequestContext{bool SetPreference(string name, object value, out string error);}
@@ -97,10 +97,10 @@ namespace CefSharp.WinForms {
   protected override void OnHandleCreated(EventArgs e) {
    base.OnHandleCreated(e);var r=new Request{Url=address};bool disable=false;
    var handler=RequestHandler as Handler.RequestHandler;if(handler?.OnBeforeBrowse(this, this, this, r, false, false)==true)return;
-   var h=handler?.GetResourceRequestHandler(this, this, this, r, true, false, null, ref disable)as Handler.ResourceRequestHandler;
+   var h=handler?.GetResourceRequestHandler(this, this, this, r, true, false, null, ref disable) as Handler.ResourceRequestHandler;
    if(h?.OnBeforeResourceLoad(this, this, this, r, null)==CefReturnValue.Cancel){Text="Blocked: " + address;return;}
-   var s=(h?.GetResourceHandler(this, this, this, r)as ResourceHandler)?.Stream;
-   try{Text=s!=null ? new StreamReader(s).ReadToEnd(): new WebClient{Encoding=Encoding.UTF8}.DownloadString(address);}catch(Exception x){Text=x.Message;}
+   var s=(h?.GetResourceHandler(this, this, this, r) as ResourceHandler)?.Stream;
+   try{Text=s!=null ? new StreamReader(s).ReadToEnd() : new WebClient{Encoding=Encoding.UTF8}.DownloadString(address);}catch(Exception x){Text=x.Message;}
   }
  }
  class Registration : IRegistration{readonly Action remove;public Registration(Action remove){this.remove=remove;}public void Dispose(){remove();}}
